@@ -173,7 +173,7 @@ namespace CameraAPI.Basler
         public CogImagePixelFormatConstants AcquiredPixelFormat()
         {
             // Matches the Mono8 pixel format forced in the subclasses' constructors.
-            return CogImagePixelFormatConstants.Grey;
+            return CogImagePixelFormatConstants.Grey8;
         }
 
         /// <summary>

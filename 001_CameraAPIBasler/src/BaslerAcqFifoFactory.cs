@@ -33,7 +33,7 @@ namespace CameraAPI.Basler
                 // Only GigE and USB3 are handled; any other device type returns null.
                 switch (deviceInfo.Type)
                 {
-                    case CameraDeviceType.Gige:
+                    case CameraDeviceType.GigE:
                         // A GigE entry given with its IP address is matched by address, otherwise
                         // by serial number.
                         if (deviceInfo is CameraGigEInfo)

@@ -103,16 +103,22 @@ namespace CameraAPI.Basler.CameraProperties
         }
 
         /// <summary>
-        /// Offsets are set before size; each value is clamped to the limits cached when it was last
-        /// read, not rounded to the step. If the offsets no longer fit the old size, the camera may
-        /// reject them.
+        /// The offsets go to 0 first, so that any size inside the sensor fits; then size and
+        /// offsets are set, each clamped to its limits read again just before, not rounded to the
+        /// step.
         /// </summary>
         public override void SetROIXYWidthHeight(int x, int y, int width, int height)
         {
-            OffsetXProp.Value = x;
-            OffsetYProp.Value = y;
+            OffsetXProp.Value = 0;
+            OffsetYProp.Value = 0;
+            WidthProp.ReReadParams();
             WidthProp.Value = width;
+            HeightProp.ReReadParams();
             HeightProp.Value = height;
+            OffsetXProp.ReReadParams();
+            OffsetXProp.Value = x;
+            OffsetYProp.ReReadParams();
+            OffsetYProp.Value = y;
         }
     }
 }

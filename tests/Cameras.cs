@@ -1,0 +1,49 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+using Cognex.VisionPro;
+using Stubs;
+using Xunit;
+
+// The emulated cameras are shared, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    static class Cameras
+    {
+        /// <summary>
+        /// Powers the camera off and on, so that it starts at its power-on values.
+        /// </summary>
+        public static EmulatedCamera Fresh(string serial)
+        {
+            EmulatedCameras.Unplug(serial);
+            EmulatedCameras.Plug(serial);
+            return EmulatedCameras.Find(serial);
+        }
+
+        public static bool WaitUntil(Func<bool> condition, int timeoutMs = 10000)
+        {
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            while (!condition() && DateTime.UtcNow < deadline) Thread.Sleep(50);
+            return condition();
+        }
+
+        /// <summary>
+        /// Checks that the image is the sensor's (x + 2y) mod 256 at the given ROI.
+        /// </summary>
+        public static void AssertSensorArea(ICogImage image, int x, int y, int width, int height)
+        {
+            var grey = Assert.IsType<CogImage8Grey>(image);
+            Assert.Equal((width, height), (grey.Width, grey.Height));
+            var memory = grey.Get8GreyPixelMemory(CogImageDataModeConstants.Read, 0, 0, width, height);
+            var row = new byte[width];
+            for (int r = 0; r < height; r++)
+            {
+                Marshal.Copy(memory.Scan0 + r * memory.Stride, row, 0, width);
+                for (int c = 0; c < width; c++)
+                    Assert.Equal((byte)((x + c + 2 * (y + r)) % 256), row[c]);
+            }
+        }
+    }
+}
