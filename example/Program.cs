@@ -8,13 +8,14 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using CameraAPI.Basler;
+using CameraAPI.HIK;
 using Cognex.Designer.AlignPlus.CameraAPI.Common;
 using Cognex.Designer.AlignPlus.CameraAPI.Common.CameraProperties;
 using Cognex.VisionPro;
 
 static class Program
 {
-    static readonly AcqFifoFactory[] Factories = { new BaslerAcqFifoFactory() };
+    static readonly AcqFifoFactory[] Factories = { new BaslerAcqFifoFactory(), new HIKAcqFifoFactory() };
 
     static int Main(string[] args)
     {
@@ -93,6 +94,7 @@ static class Program
             {
                 string line = $"  {camera.Type,-10} {camera.SerialNumber,-10} {camera.Model,-13} {camera.Version,-6} {camera.Manufacturer}";
                 if (camera is CameraGigEInfo gigE) line += $"  IP {gigE.IpAddr}, subnet {gigE.Subnet}, gateway {gigE.Gateway}";
+                if (camera is CameraCamLinkInfo camLink) line += $"  port {camLink.PortId}";
                 Console.WriteLine(line);
             }
         }

@@ -126,18 +126,15 @@ namespace Tests
             var roi = Assert.IsAssignableFrom<CogAcqROIBase>(fifo.OwnedROIParams);
 
             roi.SetROIXYWidthHeight(10, 20, 320, 240);
-            roi.GetROIXYWidthHeight(out int x, out int y, out int width, out int height);
-            Assert.Equal((10, 20, 320, 240), (x, y, width, height));
+            Assert.Equal((10, 20, 320, 240), Cameras.Roi(roi));
             Assert.Equal((339u, 254u, 649u, 474u, 16u, 16u), (roi.MaxX, roi.MaxY, roi.MaxWidth, roi.MaxHeight, roi.MinWidth, roi.MinHeight));
 
             // From a small area far out to a larger one nearer the origin, then past the sensor.
             roi.SetROIXYWidthHeight(300, 200, 16, 16);
             roi.SetROIXYWidthHeight(5, 6, 600, 400);
-            roi.GetROIXYWidthHeight(out x, out y, out width, out height);
-            Assert.Equal((5, 6, 600, 400), (x, y, width, height));
+            Assert.Equal((5, 6, 600, 400), Cameras.Roi(roi));
             roi.SetROIXYWidthHeight(100, 0, 659, 494);
-            roi.GetROIXYWidthHeight(out x, out y, out width, out height);
-            Assert.Equal((0, 0, 659, 494), (x, y, width, height));
+            Assert.Equal((0, 0, 659, 494), Cameras.Roi(roi));
         }
 
         [Fact]

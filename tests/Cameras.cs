@@ -29,6 +29,12 @@ namespace Tests
             return condition();
         }
 
+        public static (int X, int Y, int Width, int Height) Roi(ICogAcqROI roi)
+        {
+            roi.GetROIXYWidthHeight(out int x, out int y, out int width, out int height);
+            return (x, y, width, height);
+        }
+
         /// <summary>
         /// Checks that the image is the sensor's (x + 2y) mod 256 at the given ROI.
         /// </summary>

@@ -120,8 +120,8 @@ namespace CameraAPI.HIK
         }
 
         /// <summary>
-        /// USB3 cameras share the GigE FIFO class because the SDK calls it makes are the same for
-        /// both transports.
+        /// GigE cameras get the GigE FIFO, which also sets packet size and heartbeat, and USB3
+        /// cameras the USB3 FIFO.
         /// </summary>
         private ICogAcqFifoEx CreateAcqFifo(MyCamera camera, CameraInfo cameraInfo)
         {
@@ -130,7 +130,7 @@ namespace CameraAPI.HIK
                 case CameraDeviceType.GigE:
                     return new HIKGigeAcqFifo(camera, cameraInfo);
                 case CameraDeviceType.USB3:
-                    return new HIKGigeAcqFifo(camera, cameraInfo);
+                    return new HIKUSB3AcqFifo(camera, cameraInfo);
                 case CameraDeviceType.CameraLink:
                     return null;
                 default:

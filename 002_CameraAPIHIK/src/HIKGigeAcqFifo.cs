@@ -10,8 +10,9 @@ using CameraAPI.HIK.CameraProperties;
 namespace CameraAPI.HIK
 {
     /// <summary>
-    /// FIFO for one opened camera, used for both GigE and USB3. If the camera reports a disconnect,
-    /// it blocks in the SDK exception callback until the camera is reopened and reconfigured.
+    /// FIFO for one opened GigE camera; USB3 cameras have HIKUSB3AcqFifo. If the camera reports a
+    /// disconnect, it blocks in the SDK exception callback until the camera is reopened and
+    /// reconfigured.
     /// </summary>
     public class HIKGigeAcqFifo : HIKAcqFifoBase
     {

@@ -102,17 +102,22 @@ namespace CameraAPI.HIK.CameraProperties
             return true;
         }
         /// <summary>
-        /// Each value is clamped to the range cached when the property was last read, not snapped
-        /// to the step. Offsets are set before sizes, so a larger area may be clamped by limits
-        /// from the old offset.
+        /// The offsets go to 0 first, so that any size inside the sensor fits; then sizes and
+        /// offsets are set, each clamped to its range read again just before, not snapped to the
+        /// step.
         /// </summary>
         public override void SetROIXYWidthHeight(int x, int y, int width, int height)
         {
-
-            OffsetXProp.Value = x;
-            OffsetYProp.Value = y;
+            OffsetXProp.Value = 0;
+            OffsetYProp.Value = 0;
+            WidthProp.ReReadParams();
             WidthProp.Value = width;
+            HeightProp.ReReadParams();
             HeightProp.Value = height;
+            OffsetXProp.ReReadParams();
+            OffsetXProp.Value = x;
+            OffsetYProp.ReReadParams();
+            OffsetYProp.Value = y;
         }
     }
 }
