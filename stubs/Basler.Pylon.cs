@@ -9,7 +9,7 @@ using Stubs;
 namespace Basler.Pylon
 {
     public enum TimeoutHandling { Return, ThrowException }
-    public enum IntegerValueCorrection { None, Nearest }
+    public enum IntegerValueCorrection { Nearest }
 
     public static class CameraInfoKey
     {
@@ -178,10 +178,13 @@ namespace Basler.Pylon
             long IIntegerParameter.GetMaximum() => (long)Device.Range(name).Max;
             long IIntegerParameter.GetIncrement() => 1;
 
+            /// <summary>
+            /// Sets the allowed value nearest to the one given.
+            /// </summary>
             bool IIntegerParameter.TrySetValue(long value, IntegerValueCorrection correction)
             {
                 var (min, max) = Device.Range(name);
-                return Device.Set(name, correction == IntegerValueCorrection.Nearest ? Math.Clamp(value, min, max) : value);
+                return Device.Set(name, Math.Clamp(value, min, max));
             }
 
             double IFloatParameter.GetValue() => Device.Get(name);

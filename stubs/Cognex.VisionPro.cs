@@ -42,11 +42,7 @@ namespace Cognex.VisionPro
         void SetROIXYWidthHeight(int x, int y, int width, int height);
     }
 
-    public interface ICogImage
-    {
-        int Width { get; }
-        int Height { get; }
-    }
+    public interface ICogImage { }
 
     /// <summary>
     /// Pixel memory of an 8-bit image: Height rows of Width bytes, each row Stride bytes after the

@@ -200,11 +200,6 @@ namespace Stubs
 
         public bool SetEnum(string name, uint value) => HasEnum(name) && SetEnum(name, EnumEntries[name].FirstOrDefault(entry => entry.Value == value).Key);
 
-        public string GetEnum(string name)
-        {
-            lock (sync) return enums[name];
-        }
-
         /// <summary>
         /// Opens a connection; lost is called when the camera is unplugged. Fails while unplugged.
         /// </summary>
