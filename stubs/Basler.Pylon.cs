@@ -150,9 +150,9 @@ namespace Basler.Pylon
 
         internal ParameterCollection(Camera camera) { this.camera = camera; }
 
-        public IIntegerParameter this[IntegerName name] => camera.Device.Has(name.Name) && !camera.Device.IsFloat(name.Name) ? new Parameter(camera, name.Name) : null;
+        public IIntegerParameter this[IntegerName name] => camera.Device.Has(name.Name, false) ? new Parameter(camera, name.Name) : null;
 
-        public IFloatParameter this[FloatName name] => camera.Device.Has(name.Name) && camera.Device.IsFloat(name.Name) ? new Parameter(camera, name.Name) : null;
+        public IFloatParameter this[FloatName name] => camera.Device.Has(name.Name, true) ? new Parameter(camera, name.Name) : null;
 
         public IEnumParameter this[EnumName name] => camera.Device.HasEnum(name.Name) ? new Parameter(camera, name.Name) : null;
 

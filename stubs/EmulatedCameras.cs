@@ -141,9 +141,12 @@ namespace Stubs
             lock (sync) return features.ContainsKey(name);
         }
 
-        public bool IsFloat(string name)
+        /// <summary>
+        /// Whether the camera has the feature as a float (isFloat) or as an integer.
+        /// </summary>
+        public bool Has(string name, bool isFloat)
         {
-            lock (sync) return features[name].IsFloat;
+            lock (sync) return features.TryGetValue(name, out var feature) && feature.IsFloat == isFloat;
         }
 
         public bool HasEnum(string name) => EnumEntries.ContainsKey(name);

@@ -279,7 +279,7 @@ namespace MvCamCtrl.NET
         {
             value = min = max = 0;
             if (Connected == null) return ErrorHandle;
-            if (!device.Has(name) || device.IsFloat(name) != isFloat) return ErrorParameter;
+            if (!device.Has(name, isFloat)) return ErrorParameter;
             value = device.Get(name);
             (min, max) = device.Range(name);
             return MV_OK;
@@ -288,7 +288,7 @@ namespace MvCamCtrl.NET
         int SetNumber(string name, bool isFloat, double value)
         {
             if (Connected == null) return ErrorHandle;
-            if (!device.Has(name) || device.IsFloat(name) != isFloat) return ErrorParameter;
+            if (!device.Has(name, isFloat)) return ErrorParameter;
             return device.Set(name, value) ? MV_OK : ErrorParameter;
         }
 
