@@ -220,7 +220,7 @@ namespace Basler.Pylon
         IGrabResult RetrieveResult(int timeoutMs, TimeoutHandling timeoutHandling);
     }
 
-    public interface ICamera
+    public interface ICamera : IDisposable
     {
         event EventHandler<EventArgs> CameraOpened;
         event EventHandler<EventArgs> ConnectionLost;
@@ -234,8 +234,8 @@ namespace Basler.Pylon
     }
 
     /// <summary>
-    /// One camera, found by serial number. Opening fails while it is unplugged; unplugging it drops
-    /// the connection and raises ConnectionLost on another thread.
+    /// One camera, found by serial number. Opening fails while it is unplugged or open elsewhere;
+    /// unplugging it drops the connection and raises ConnectionLost on another thread.
     /// </summary>
     public class Camera : ICamera
     {
@@ -276,6 +276,8 @@ namespace Basler.Pylon
             open = false;
             Device.Disconnect(Lost);
         }
+
+        public void Dispose() => Close();
 
         void Lost()
         {

@@ -48,7 +48,7 @@ namespace Cognex.VisionPro
     /// Pixel memory of an 8-bit image: Height rows of Width bytes, each row Stride bytes after the
     /// one before, from Scan0.
     /// </summary>
-    public interface ICogImage8PixelMemory
+    public interface ICogImage8PixelMemory : IDisposable
     {
         IntPtr Scan0 { get; }
         int Stride { get; }
@@ -99,6 +99,11 @@ namespace Cognex.VisionPro
             public int Stride => image.stride;
             public int Width { get; }
             public int Height { get; }
+
+            /// <summary>
+            /// The pixels are not locked while in use here, so there is nothing to release.
+            /// </summary>
+            public void Dispose() { }
         }
     }
 

@@ -204,13 +204,15 @@ namespace Stubs
         public bool SetEnum(string name, uint value) => HasEnum(name) && SetEnum(name, EnumEntries[name].FirstOrDefault(entry => entry.Value == value).Key);
 
         /// <summary>
-        /// Opens a connection; lost is called when the camera is unplugged. Fails while unplugged.
+        /// Opens a connection, as the one program in control of the camera; lost is called when
+        /// the camera is unplugged. Fails while unplugged or open elsewhere.
         /// </summary>
         internal void Connect(Action lost)
         {
             lock (sync)
             {
                 if (!Plugged) throw new InvalidOperationException($"Camera {Serial} is not plugged in.");
+                if (connections.Count > 0) throw new InvalidOperationException($"Camera {Serial} is open elsewhere.");
                 connections.Add(lost);
             }
         }

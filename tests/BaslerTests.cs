@@ -55,8 +55,17 @@ namespace Tests
         [Fact]
         public void CreateOpensGigEByIpAndUsbBySerialAndGivesNullOtherwise()
         {
-            using (var gigE = OpenGigE()) Assert.True(gigE.IsConnected());
-            using (var usb = OpenUsb()) Assert.True(usb.IsConnected());
+            using (var gigE = OpenGigE())
+            {
+                Assert.True(gigE.IsConnected());
+                // A camera that another FIFO holds open is not opened again.
+                Assert.Null(factory.CreateCogAcqFifo(new CameraGigEInfo(GigEIp, "")));
+            }
+            using (var usb = OpenUsb())
+            {
+                Assert.True(usb.IsConnected());
+                Assert.Null(factory.CreateCogAcqFifo(new CameraUSB3Info(UsbSerial)));
+            }
 
             Assert.Null(factory.CreateCogAcqFifo(null));
             Assert.Null(factory.CreateCogAcqFifo(new CameraGigEInfo("127.0.0.99", GigESerial)));
@@ -174,6 +183,15 @@ namespace Tests
 
             Assert.False(fifo.IsConnected());
             Assert.False(EmulatedCameras.Find(UsbSerial).Grabbing);
+
+            // A FIFO disposed while its camera is away does not open it again when it is back.
+            foreach (var (lost, serial) in new[] { (OpenGigE(), GigESerial), (OpenUsb(), UsbSerial) })
+            {
+                EmulatedCameras.Unplug(serial);
+                lost.Dispose();
+                EmulatedCameras.Plug(serial);
+            }
+            Assert.False(Cameras.WaitUntil(() => EmulatedCameras.Find(GigESerial).Grabbing || EmulatedCameras.Find(UsbSerial).Grabbing, 5000));
         }
     }
 }

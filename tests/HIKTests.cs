@@ -144,9 +144,23 @@ namespace Tests
         [Fact]
         public void DisposeStopsGrabbing()
         {
-            OpenUsb().Dispose();
+            foreach (var (fifo, serial) in new[] { (OpenGigE(), GigESerial), (OpenUsb(), UsbSerial) })
+            {
+                fifo.Dispose();
+                Assert.False(EmulatedCameras.Find(serial).Grabbing);
+                // A second Dispose has nothing left to release.
+                fifo.Dispose();
+            }
 
-            Assert.False(EmulatedCameras.Find(UsbSerial).Grabbing);
+            // A FIFO disposed while its camera is away does not open it again when it is back.
+            foreach (var (lost, serial) in new[] { (OpenGigE(), GigESerial), (OpenUsb(), UsbSerial) })
+            {
+                EmulatedCameras.Unplug(serial);
+                Assert.True(Cameras.WaitUntil(() => !lost.IsConnected()));
+                lost.Dispose();
+                EmulatedCameras.Plug(serial);
+            }
+            Assert.False(Cameras.WaitUntil(() => EmulatedCameras.Find(GigESerial).Grabbing || EmulatedCameras.Find(UsbSerial).Grabbing, 5000));
         }
     }
 }

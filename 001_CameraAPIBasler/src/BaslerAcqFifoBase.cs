@@ -177,7 +177,7 @@ namespace CameraAPI.Basler
         }
 
         /// <summary>
-        /// Set by the subclass constructors; these stay null if opening the camera failed.
+        /// Set by the subclass constructors, which throw if opening the camera fails.
         /// </summary>
         public virtual ICogAcqBrightness OwnedBrightnessParams { get; protected set; } 
 

@@ -12,6 +12,8 @@ namespace CameraAPI.Basler
     /// </summary>
     public class BaslerGigeAcqFifo : BaslerAcqFifoBase
     {
+        private volatile bool disposed;
+
         internal BaslerGigeAcqFifo(ICamera camera, CameraInfo camInfo)
         {
             Camera = camera;
@@ -43,7 +45,10 @@ namespace CameraAPI.Basler
             }
             catch (Exception)
             {
+                // The failure is passed on, so that the factory gives null rather than a closed
+                // FIFO.
                 Camera.Close();
+                throw;
             }
         }
 
@@ -55,17 +60,17 @@ namespace CameraAPI.Basler
         {
             Camera.Close();
 
-            var thrReConnect = new Thread(ReConnectLoop);
+            var thrReConnect = new Thread(ReConnectLoop) { IsBackground = true };
             thrReConnect.Start();
         }
 
         /// <summary>
-        /// Retries every 3 s until the camera reports connected; reopening reapplies the software
-        /// trigger through CameraOpened.
+        /// Retries every 3 s until the camera reports connected or the FIFO is disposed; reopening
+        /// reapplies the software trigger through CameraOpened.
         /// </summary>
         private void ReConnectLoop()
         {
-            while (!Camera.IsConnected)
+            while (!disposed && !Camera.IsConnected)
             {
                 try
                 {
@@ -103,7 +108,7 @@ namespace CameraAPI.Basler
                     // width, while the pylon Mono8 buffer is packed at width bytes per row.
                     CogImage8Grey convImg = new CogImage8Grey(grabResult.Width, grabResult.Height);
 
-                    ICogImage8PixelMemory convMem = convImg.Get8GreyPixelMemory(CogImageDataModeConstants.Write, 0, 0, grabResult.Width, grabResult.Height);
+                    using ICogImage8PixelMemory convMem = convImg.Get8GreyPixelMemory(CogImageDataModeConstants.Write, 0, 0, grabResult.Width, grabResult.Height);
                     for (int h = 0; h < convMem.Height; h++)
                     {
                         CopyMemory(convMem.Scan0 + h * convMem.Stride, grabResult.PixelDataPointer + h * convMem.Width, (uint)convMem.Width);
@@ -116,6 +121,7 @@ namespace CameraAPI.Basler
 
         public override void Dispose()
         {
+            disposed = true;
             try
             {
                 if (Camera.StreamGrabber.IsGrabbing) Camera.StreamGrabber.Stop();
@@ -126,6 +132,8 @@ namespace CameraAPI.Basler
             finally
             {
                 Camera.Close();
+                Camera.ConnectionLost -= Camera_ConnectionLost;
+                Camera.Dispose();
             }
         }
 

@@ -11,6 +11,8 @@ namespace CameraAPI.Basler
     /// </summary>
     public class BaslerUSB3AcqFifo : BaslerAcqFifoBase
     {
+        private volatile bool disposed;
+
         internal BaslerUSB3AcqFifo(ICamera camera, CameraInfo camInfo)
         {
             Camera = camera;
@@ -39,9 +41,11 @@ namespace CameraAPI.Basler
             }
             catch (Exception)
             {
-                // Any failure while opening or configuring leaves the camera closed; the property
-                // objects may then be unset.
+                // Any failure while opening or configuring leaves the camera closed and is passed
+                // on, so that the factory gives null rather than a FIFO with unset property
+                // objects.
                 Camera.Close();
+                throw;
             }
         }
         /// <summary>
@@ -51,7 +55,7 @@ namespace CameraAPI.Basler
         private void Camera_ConnectionLost(object sender, EventArgs e)
         {
             Camera.Close();
-            var thrReConnect = new Thread(ReConnectLoop);
+            var thrReConnect = new Thread(ReConnectLoop) { IsBackground = true };
             thrReConnect.Start();
         }
 
@@ -70,7 +74,7 @@ namespace CameraAPI.Basler
                     // starts at h*1024 in the destination and h*1000 in the source.
                     CogImage8Grey convImg = new CogImage8Grey(grabResult.Width, grabResult.Height);
 
-                    ICogImage8PixelMemory convMem = convImg.Get8GreyPixelMemory(CogImageDataModeConstants.Write, 0, 0, grabResult.Width, grabResult.Height);
+                    using ICogImage8PixelMemory convMem = convImg.Get8GreyPixelMemory(CogImageDataModeConstants.Write, 0, 0, grabResult.Width, grabResult.Height);
                     for (int h = 0; h < convMem.Height; h++)
                     {
                         CopyMemory(convMem.Scan0 + h * convMem.Stride, grabResult.PixelDataPointer + h * convMem.Width, (uint)convMem.Width);
@@ -83,12 +87,12 @@ namespace CameraAPI.Basler
         }
 
         /// <summary>
-        /// Retries every 3 s until the camera reports connected; there is no upper bound on
-        /// attempts.
+        /// Retries every 3 s until the camera reports connected or the FIFO is disposed; there is
+        /// no upper bound on attempts.
         /// </summary>
         private void ReConnectLoop()
         {
-            while (!Camera.IsConnected)
+            while (!disposed && !Camera.IsConnected)
             {
                 try
                 {
@@ -107,6 +111,7 @@ namespace CameraAPI.Basler
         /// </summary>
         public override void Dispose()
         {
+            disposed = true;
             try
             {
                 if (Camera.StreamGrabber.IsGrabbing) Camera.StreamGrabber.Stop();
@@ -117,6 +122,8 @@ namespace CameraAPI.Basler
             finally
             {
                 Camera.Close();
+                Camera.ConnectionLost -= Camera_ConnectionLost;
+                Camera.Dispose();
             }
         }
 

@@ -12,7 +12,7 @@ namespace CameraAPI.HIK
     /// <summary>
     /// FIFO for one opened GigE camera; USB3 cameras have HIKUSB3AcqFifo. If the camera reports a
     /// disconnect, it blocks in the SDK exception callback until the camera is reopened and
-    /// reconfigured.
+    /// reconfigured, or the FIFO is disposed.
     /// </summary>
     public class HIKGigeAcqFifo : HIKAcqFifoBase
     {
@@ -25,6 +25,7 @@ namespace CameraAPI.HIK
         private MyCamera.cbExceptiondelegate mExceptionCallback;
         private object                  mBufForDriverLock = new object();
         private bool                    mIsConnected = false;
+        private volatile bool           mDisposed = false;
         
         internal HIKGigeAcqFifo(MyCamera camera, CameraInfo cameraInfo)
         {
@@ -45,15 +46,15 @@ namespace CameraAPI.HIK
             }
             else
             {
-                InitializeCamera();
-                mIsConnected = true;
+                nRet = InitializeCamera();
+                mIsConnected = nRet == MyCamera.MV_OK;
             }
         }
 
         /// <summary>
-        /// Runs on an SDK thread. On disconnect it tears down the handle, then retries forever
-        /// until the camera is recreated, opened and initialised again. mIsConnected is false for
-        /// the whole time it is retrying.
+        /// Runs on an SDK thread. On disconnect it tears down the handle, then retries until the
+        /// camera is recreated, opened and initialised again, or the FIFO is disposed. mIsConnected
+        /// is false for the whole time it is retrying.
         /// </summary>
         private void Exceptiondelegate(uint nMsgType, IntPtr pUser)
         {
@@ -64,7 +65,7 @@ namespace CameraAPI.HIK
 
                 //Get target cameras
                 MyCamera.MV_CC_DEVICE_INFO stDeviceInfo = (MyCamera.MV_CC_DEVICE_INFO)CameraInfo.Data;
-                while (true)
+                while (!mDisposed)
                 {
                     // Open cameras
                     int nRet = Camera.MV_CC_CreateDevice_NET(ref stDeviceInfo);
@@ -193,17 +194,21 @@ namespace CameraAPI.HIK
                 }
                 else
                 {
-                    nPayloadSize = stParam.nCurValue;
-
-                    // Frees the previous buffer first, because this runs on every initialisation
-                    // and every StartGrabbing.
-                    if (pBufForDriver != System.IntPtr.Zero)
+                    // Under the lock, so that no acquisition reads the buffer while it is replaced.
+                    lock (mBufForDriverLock)
                     {
-                        //Release existing buffer, if any
-                        Marshal.FreeHGlobal(pBufForDriver);
+                        nPayloadSize = stParam.nCurValue;
+
+                        // Frees the previous buffer first, because this runs on every
+                        // initialisation and every StartGrabbing.
+                        if (pBufForDriver != System.IntPtr.Zero)
+                        {
+                            //Release existing buffer, if any
+                            Marshal.FreeHGlobal(pBufForDriver);
+                        }
+                        //Allocate new buffer
+                        pBufForDriver = Marshal.AllocHGlobal((int)nPayloadSize);
                     }
-                    //Allocate new buffer
-                    pBufForDriver = Marshal.AllocHGlobal((int)nPayloadSize);
                 }
             }
         }
@@ -268,28 +273,29 @@ namespace CameraAPI.HIK
             {
                 MyCamera.MV_FRAME_OUT_INFO_EX stFrameInfo = new MyCamera.MV_FRAME_OUT_INFO_EX();
 
-                // The lock keeps the buffer from being read by two acquisitions at once.
+                // The lock keeps the buffer from being read by two acquisitions at once, and from
+                // being replaced or freed until the frame is copied out.
                 lock(mBufForDriverLock)
                 {
                     // Get one frame
                     nRet = Camera.MV_CC_GetOneFrameTimeout_NET(pBufForDriver, nPayloadSize, ref stFrameInfo, 10000);
-                }
-                if (nRet == MyCamera.MV_OK)
-                {
-                    CogImage8Grey image = new CogImage8Grey((int)stFrameInfo.nWidth, (int)stFrameInfo.nHeight);
-                    ICogImage8PixelMemory pm = image.Get8GreyPixelMemory(CogImageDataModeConstants.Write, 0, 0, (int)stFrameInfo.nWidth, (int)stFrameInfo.nHeight);
-                    for(int i=0; i<pm.Height; i++)
+                    if (nRet == MyCamera.MV_OK)
                     {
-                        // Copies row by row because the VisionPro stride can be larger than the
-                        // width, while the driver buffer is packed at Width bytes per row.
-                        CopyMemory(pm.Scan0 + i * pm.Stride, pBufForDriver + i * pm.Width, (uint)pm.Width);
+                        CogImage8Grey image = new CogImage8Grey((int)stFrameInfo.nWidth, (int)stFrameInfo.nHeight);
+                        using ICogImage8PixelMemory pm = image.Get8GreyPixelMemory(CogImageDataModeConstants.Write, 0, 0, (int)stFrameInfo.nWidth, (int)stFrameInfo.nHeight);
+                        for(int i=0; i<pm.Height; i++)
+                        {
+                            // Copies row by row because the VisionPro stride can be larger than the
+                            // width, while the driver buffer is packed at Width bytes per row.
+                            CopyMemory(pm.Scan0 + i * pm.Stride, pBufForDriver + i * pm.Width, (uint)pm.Width);
+                        }
+                        return image;
                     }
-                    return image;
-                }
-                else
-                {
-                    Console.WriteLine("No data:{0:x8}", nRet);
-                    return null;
+                    else
+                    {
+                        Console.WriteLine("No data:{0:x8}", nRet);
+                        return null;
+                    }
                 }
             }
             catch (Exception)
@@ -300,15 +306,21 @@ namespace CameraAPI.HIK
 
         public override void Dispose()
         {
+            mDisposed = true;
             if (Camera != null)
             {
                 try
                 {
-                    // The buffer is freed before grabbing stops.
-                    Marshal.FreeHGlobal(pBufForDriver);
                     Camera.MV_CC_StopGrabbing_NET();
                     Camera.MV_CC_CloseDevice_NET();
                     Camera.MV_CC_DestroyDevice_NET();
+                    // The buffer is freed once grabbing has stopped, under the lock, and cleared so
+                    // that a second Dispose frees nothing.
+                    lock (mBufForDriverLock)
+                    {
+                        Marshal.FreeHGlobal(pBufForDriver);
+                        pBufForDriver = IntPtr.Zero;
+                    }
                 }
                 catch (Exception)
                 {

@@ -13,6 +13,7 @@ namespace CameraAPI.HIK
         private IntPtr pBufForDriver = IntPtr.Zero;
         object mBufForDriverLock = new object();
         bool mIsConnected = false;
+        volatile bool mDisposed = false;
 
         // Call back function to receive camera exception
         // 注册的回调函数，用以接收相机相关异常
@@ -36,8 +37,8 @@ namespace CameraAPI.HIK
             }
             else
             {
-                InitializeCamera();
-                mIsConnected = true;
+                nRet = InitializeCamera();
+                mIsConnected = MyCamera.MV_OK == nRet;
             }
 
             
@@ -129,20 +130,24 @@ namespace CameraAPI.HIK
                 }
                 else
                 {
-                    nPayloadSize = stParam.nCurValue;
-                    if (pBufForDriver != System.IntPtr.Zero)
+                    // Under the lock, so that no acquisition reads the buffer while it is replaced.
+                    lock (mBufForDriverLock)
                     {
-                        Marshal.FreeHGlobal(pBufForDriver);
+                        nPayloadSize = stParam.nCurValue;
+                        if (pBufForDriver != System.IntPtr.Zero)
+                        {
+                            Marshal.FreeHGlobal(pBufForDriver);
+                        }
+                        // The size is cast to Int32, so a payload above Int32.MaxValue would wrap.
+                        pBufForDriver = Marshal.AllocHGlobal((Int32)nPayloadSize);
                     }
-                    // The size is cast to Int32, so a payload above Int32.MaxValue would wrap.
-                    pBufForDriver = Marshal.AllocHGlobal((Int32)nPayloadSize);
                 }
             }
         }
 
         /// <summary>
         /// Runs on the driver's callback thread and blocks there until the camera is back. The loop
-        /// has no exit except a successful reconnect.
+        /// has no exit except a successful reconnect or disposing the FIFO.
         /// </summary>
         private void Exceptiondelegate(UInt32 nMsgType, IntPtr pUser)
         {
@@ -154,7 +159,7 @@ namespace CameraAPI.HIK
                 // The saved device info is reused so the same camera is created again after it is
                 // plugged back in.
                 MyCamera.MV_CC_DEVICE_INFO stDevInfo = (MyCamera.MV_CC_DEVICE_INFO)CameraInfo.Data;
-                while (true)
+                while (!mDisposed)
                 {
                     int nRet = Camera.MV_CC_CreateDevice_NET(ref stDevInfo);
                     if (nRet != MyCamera.MV_OK)
@@ -255,27 +260,29 @@ namespace CameraAPI.HIK
             try
             {
                 MyCamera.MV_FRAME_OUT_INFO_EX stFrameInfo = new MyCamera.MV_FRAME_OUT_INFO_EX();
-                // The lock covers only the driver's write into the shared buffer.
+                // The lock covers the driver's write into the shared buffer and the copy out of it,
+                // so that the buffer is not replaced or freed in between.
                 lock (mBufForDriverLock)
                 {
                     nRet = Camera.MV_CC_GetOneFrameTimeout_NET(pBufForDriver, nPayloadSize, ref stFrameInfo, 10000);
-                }
-                if (nRet == MyCamera.MV_OK)
-                {
-                    var cogImage = new CogImage8Grey((int)stFrameInfo.nWidth, (int)stFrameInfo.nHeight);
-                    var pixelMemory = cogImage.Get8GreyPixelMemory(CogImageDataModeConstants.Write, 0, 0, (int)stFrameInfo.nWidth, (int)stFrameInfo.nHeight);
-                    // Copies row by row because the source rows are packed at Width bytes while
-                    // the Cognex image may pad rows to Stride, e.g. width 1000 with stride 1024.
-                    for (int i = 0; i < pixelMemory.Height; i++)
+                    if (nRet == MyCamera.MV_OK)
                     {
-                        CopyMemory(pixelMemory.Scan0 + i * pixelMemory.Stride, pBufForDriver + i * pixelMemory.Width, (uint)pixelMemory.Width);
+                        var cogImage = new CogImage8Grey((int)stFrameInfo.nWidth, (int)stFrameInfo.nHeight);
+                        using var pixelMemory = cogImage.Get8GreyPixelMemory(CogImageDataModeConstants.Write, 0, 0, (int)stFrameInfo.nWidth, (int)stFrameInfo.nHeight);
+                        // Copies row by row because the source rows are packed at Width bytes
+                        // while the Cognex image may pad rows to Stride, e.g. width 1000 with stride
+                        // 1024.
+                        for (int i = 0; i < pixelMemory.Height; i++)
+                        {
+                            CopyMemory(pixelMemory.Scan0 + i * pixelMemory.Stride, pBufForDriver + i * pixelMemory.Width, (uint)pixelMemory.Width);
+                        }
+                        return cogImage;
                     }
-                    return cogImage;
-                }
-                else
-                {
-                    Console.WriteLine("No data:{0:x8}", nRet);
-                    return null;
+                    else
+                    {
+                        Console.WriteLine("No data:{0:x8}", nRet);
+                        return null;
+                    }
                 }
             }
             catch (Exception)
@@ -286,12 +293,11 @@ namespace CameraAPI.HIK
 
         public override void Dispose()
         {
+            mDisposed = true;
             if (Camera != null)
             {
                 try
                 {
-                    // The buffer is freed before grabbing stops.
-                    Marshal.FreeHGlobal(pBufForDriver);
                     // stop grab image
                     Camera.MV_CC_StopGrabbing_NET();
 
@@ -300,6 +306,14 @@ namespace CameraAPI.HIK
 
                     // destroy handle 
                     Camera.MV_CC_DestroyDevice_NET();
+
+                    // The buffer is freed once grabbing has stopped, under the lock, and cleared so
+                    // that a second Dispose frees nothing.
+                    lock (mBufForDriverLock)
+                    {
+                        Marshal.FreeHGlobal(pBufForDriver);
+                        pBufForDriver = IntPtr.Zero;
+                    }
                 }
                 catch (Exception)
                 {
