@@ -102,7 +102,7 @@ static class Program
 
     static void WritePgm(CogImage8Grey image, string path)
     {
-        var memory = image.Get8GreyPixelMemory(CogImageDataModeConstants.Read, 0, 0, image.Width, image.Height);
+        using var memory = image.Get8GreyPixelMemory(CogImageDataModeConstants.Read, 0, 0, image.Width, image.Height);
         using var file = File.Create(path);
         file.Write(Encoding.ASCII.GetBytes($"P5\n{image.Width} {image.Height}\n255\n"));
         var row = new byte[image.Width];

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Cognex.VisionPro;
@@ -29,6 +30,22 @@ namespace Tests
             return condition();
         }
 
+        /// <summary>
+        /// Unplugs each FIFO's camera, disposes the FIFO while the camera is away and plugs the
+        /// camera back, then checks that no FIFO opens its camera again.
+        /// </summary>
+        public static void AssertDisposedWhileUnpluggedStaysClosed(params (ICogAcqFifoEx Fifo, string Serial)[] fifos)
+        {
+            foreach (var (fifo, serial) in fifos)
+            {
+                EmulatedCameras.Unplug(serial);
+                Assert.True(WaitUntil(() => !fifo.IsConnected()));
+                fifo.Dispose();
+                EmulatedCameras.Plug(serial);
+            }
+            Assert.False(WaitUntil(() => fifos.Any(entry => EmulatedCameras.Find(entry.Serial).Grabbing), 5000));
+        }
+
         public static (int X, int Y, int Width, int Height) Roi(ICogAcqROI roi)
         {
             roi.GetROIXYWidthHeight(out int x, out int y, out int width, out int height);
@@ -42,7 +59,7 @@ namespace Tests
         {
             var grey = Assert.IsType<CogImage8Grey>(image);
             Assert.Equal((width, height), (grey.Width, grey.Height));
-            var memory = grey.Get8GreyPixelMemory(CogImageDataModeConstants.Read, 0, 0, width, height);
+            using var memory = grey.Get8GreyPixelMemory(CogImageDataModeConstants.Read, 0, 0, width, height);
             var row = new byte[width];
             for (int r = 0; r < height; r++)
             {

@@ -152,15 +152,7 @@ namespace Tests
                 fifo.Dispose();
             }
 
-            // A FIFO disposed while its camera is away does not open it again when it is back.
-            foreach (var (lost, serial) in new[] { (OpenGigE(), GigESerial), (OpenUsb(), UsbSerial) })
-            {
-                EmulatedCameras.Unplug(serial);
-                Assert.True(Cameras.WaitUntil(() => !lost.IsConnected()));
-                lost.Dispose();
-                EmulatedCameras.Plug(serial);
-            }
-            Assert.False(Cameras.WaitUntil(() => EmulatedCameras.Find(GigESerial).Grabbing || EmulatedCameras.Find(UsbSerial).Grabbing, 5000));
+            Cameras.AssertDisposedWhileUnpluggedStaysClosed((OpenGigE(), GigESerial), (OpenUsb(), UsbSerial));
         }
     }
 }
