@@ -66,7 +66,7 @@ namespace CameraAPI.Basler
         readonly string BASLER_GIGE_TYPE_NAME = "BaslerGigE";
         readonly string BASLER_USB_TYPE_NAME = "BaslerUsb";
         /// <summary>
-        /// The Camera Link Camnera driver does not support enumerate cameras yet.
+        /// The Camera Link camera driver does not support enumerate cameras yet.
         /// </summary>
         readonly string BASLER_CAMLINK_TYPE_NAME = "BaslerCameraLink";
 

@@ -27,7 +27,7 @@ namespace CameraAPI.Basler
                 {
                     Camera.CameraOpened += Configuration.SoftwareTrigger;
                     camera.ConnectionLost += Camera_ConnectionLost;
-                    var connectedCamera = Camera.Open();
+                    Camera.Open();
 
                     OwnedBrightnessParams = new CameraProperties.BaslerGigEAcqBrightness(camera);
                     OwnedExposureParams = new CameraProperties.BaslerGigEAcqExposure(camera);

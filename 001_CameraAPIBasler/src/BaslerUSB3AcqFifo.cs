@@ -26,7 +26,7 @@ namespace CameraAPI.Basler
                     // camera opens, including each reopen in the reconnect loop.
                     Camera.CameraOpened += Configuration.SoftwareTrigger;
                     camera.ConnectionLost += Camera_ConnectionLost;
-                    var connectedCamera = Camera.Open();
+                    Camera.Open();
 
                     OwnedBrightnessParams = new CameraProperties.BaslerUSB3AcqBrightness(camera);
                     OwnedExposureParams = new CameraProperties.BaslerUSB3AcqExposure(camera);

@@ -107,7 +107,7 @@ namespace CameraAPI.HIK
             MyCamera.MV_CC_DEVICE_INFO stDeviceInfo = (MyCamera.MV_CC_DEVICE_INFO)foundCamInfo.Data;
             // The accessibility result is not consulted; only the result of handle creation
             // decides success.
-            bool accessible = MyCamera.MV_CC_IsDeviceAccessible_NET(ref stDeviceInfo, MyCamera.MV_ACCESS_Control);
+            MyCamera.MV_CC_IsDeviceAccessible_NET(ref stDeviceInfo, MyCamera.MV_ACCESS_Control);
             int result = camera.MV_CC_CreateDevice_NET(ref stDeviceInfo);
             if (result != MyCamera.MV_OK)
             {
@@ -186,8 +186,7 @@ namespace CameraAPI.HIK
             }
             else
             {
-                Int64 nLength = ((long)stDeviceList.nDeviceNum);
-                for (int i = 0; i < nLength; i++)
+                for (int i = 0; i < stDeviceList.nDeviceNum; i++)
                 {
                     MyCamera.MV_CC_DEVICE_INFO device_info = (MyCamera.MV_CC_DEVICE_INFO)Marshal.PtrToStructure(stDeviceList.pDeviceInfo[i], typeof(MyCamera.MV_CC_DEVICE_INFO));
                     switch (device_info.nTLayerType)

@@ -115,7 +115,7 @@ namespace CameraAPI.HIK
             // packet sizing, and is only logged.
             if (nPacketSize > 0)
             {
-                nRet = Camera.MV_CC_SetIntValueEx_NET(PROP_GEV_SCPS_PACKET_SIZE, (long)((uint)nPacketSize));
+                nRet = Camera.MV_CC_SetIntValueEx_NET(PROP_GEV_SCPS_PACKET_SIZE, nPacketSize);
                 if (nRet != MyCamera.MV_OK)
                 {
                     Console.WriteLine("Warning: Set Packet Size failed {0:x8}", nRet);
@@ -181,7 +181,7 @@ namespace CameraAPI.HIK
         /// </summary>
         private void UpdatePayloadSize()
         {
-            int nRet = 0;
+            int nRet = MyCamera.MV_OK;
             if (Camera != null)
             {
                 MyCamera.MVCC_INTVALUE stParam = new MyCamera.MVCC_INTVALUE();
@@ -242,7 +242,7 @@ namespace CameraAPI.HIK
         /// </summary>
         public override int StartAcquire()
         {
-            int nRet = 0;
+            int nRet = MyCamera.MV_OK;
             try
             {
                 // Trigger command
@@ -266,7 +266,7 @@ namespace CameraAPI.HIK
         /// </summary>
         public override ICogImage CompleteAcquire(int requestedTicket, out int ticket, out int triggerNumber)
         {
-            int nRet = 0;
+            int nRet = MyCamera.MV_OK;
             ticket = 0;
             triggerNumber = 0;
             try

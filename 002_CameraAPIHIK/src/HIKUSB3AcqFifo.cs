@@ -55,11 +55,11 @@ namespace CameraAPI.HIK
 
             // Order matters: acquisition and trigger settings go in before the payload size is
             // read and grabbing starts.
-            Camera.MV_CC_SetEnumValue_NET(PROP_ACQUISITION_MODE, 2);    // Set continuous mode.
+            Camera.MV_CC_SetEnumValue_NET(PROP_ACQUISITION_MODE, (uint)MyCamera.MV_CAM_ACQUISITION_MODE.MV_ACQ_MODE_CONTINUOUS);    // Set continuous mode.
 
-            Camera.MV_CC_SetEnumValue_NET(PROP_TRIGGER_MODE, 1);           // Set trigger mode.
+            Camera.MV_CC_SetEnumValue_NET(PROP_TRIGGER_MODE, (uint)MyCamera.MV_CAM_TRIGGER_MODE.MV_TRIGGER_MODE_ON);           // Set trigger mode.
 
-            Camera.MV_CC_SetEnumValue_NET(PROP_TRIGGER_SOURCE, 7);         // Set trigger source as software.
+            Camera.MV_CC_SetEnumValue_NET(PROP_TRIGGER_SOURCE, (uint)MyCamera.MV_CAM_TRIGGER_SOURCE.MV_TRIGGER_SOURCE_SOFTWARE);         // Set trigger source as software.
 
 
             // Reads the payload size and allocates the frame buffer before the property wrappers,

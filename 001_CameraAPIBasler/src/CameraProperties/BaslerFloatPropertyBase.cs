@@ -56,7 +56,7 @@ namespace CameraAPI.Basler.CameraProperties
                 if (IsValid)
                 {
                     // With Multiplier 1000, a camera value of 20000 reads as 20.
-                    return ((double)Parameter.GetValue()) / Multiplier;
+                    return Parameter.GetValue() / Multiplier;
                 }
                 else
                 {
@@ -70,7 +70,7 @@ namespace CameraAPI.Basler.CameraProperties
                     // Clamping happens in extended units, before the value is multiplied back. For
                     // example, with Min 0.01 a write of 0 becomes 0.01, which is sent as 10 when
                     // Multiplier is 1000.
-                    double t = (double)value;
+                    double t = value;
 
                     if (t < Min)
                         t = Min;

@@ -55,7 +55,7 @@ namespace CameraAPI.HIK.CameraProperties
                     if (newValue > Max)
                         newValue = Max;
 
-                    int result = Camera.MV_CC_SetIntValueEx_NET(PropertyName, newValue);
+                    Camera.MV_CC_SetIntValueEx_NET(PropertyName, newValue);
                 }
                 catch
                 {
