@@ -108,7 +108,7 @@ namespace CameraAPI.HIK
             // Registered again on every initialisation because a recreated handle has no callback.
             Camera.MV_CC_RegisterExceptionCallBack_NET(mExceptionCallback, IntPtr.Zero);
             GC.KeepAlive(mExceptionCallback);
-            // Calcumate packet size
+            // Calculate packet size
             int nPacketSize = Camera.MV_CC_GetOptimalPacketSize_NET();
 
             // A packet-size result of zero or less signals failure, e.g. on a transport without
