@@ -14,17 +14,9 @@ namespace Tests
         const string GigEIp = "127.0.0.11", GigESerial = "21000001", UsbSerial = "22000002";
         readonly BaslerAcqFifoFactory factory = new BaslerAcqFifoFactory();
 
-        ICogAcqFifoEx OpenGigE()
-        {
-            Cameras.Fresh(GigESerial);
-            return factory.CreateCogAcqFifo(new CameraGigEInfo(GigEIp, ""));
-        }
+        ICogAcqFifoEx OpenGigE() => Cameras.Open(factory, GigESerial, new CameraGigEInfo(GigEIp, ""));
 
-        ICogAcqFifoEx OpenUsb()
-        {
-            Cameras.Fresh(UsbSerial);
-            return factory.CreateCogAcqFifo(new CameraUSB3Info(UsbSerial));
-        }
+        ICogAcqFifoEx OpenUsb() => Cameras.Open(factory, UsbSerial, new CameraUSB3Info(UsbSerial));
 
         [Fact]
         public void EnumerateListsTheBaslerGigEAndUsbCamerasOnly()

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using Cognex.Designer.AlignPlus.CameraAPI.Common;
 using Cognex.VisionPro;
 using Stubs;
 using Xunit;
@@ -14,13 +15,14 @@ namespace Tests
     static class Cameras
     {
         /// <summary>
-        /// Powers the camera off and on, so that it starts at its power-on values.
+        /// Powers the camera off and on, so that it starts at its power-on values, then opens it
+        /// through the factory as the host does.
         /// </summary>
-        public static EmulatedCamera Fresh(string serial)
+        public static ICogAcqFifoEx Open(AcqFifoFactory factory, string serial, CameraInfo info)
         {
             EmulatedCameras.Unplug(serial);
             EmulatedCameras.Plug(serial);
-            return EmulatedCameras.Find(serial);
+            return factory.CreateCogAcqFifo(info);
         }
 
         public static bool WaitUntil(Func<bool> condition, int timeoutMs = 10000)

@@ -13,17 +13,9 @@ namespace Tests
         const string GigEIp = "127.0.0.21", GigESerial = "DA1000001", UsbSerial = "DA1000002", CamLinkSerial = "DA1000003";
         readonly HIKAcqFifoFactory factory = new HIKAcqFifoFactory();
 
-        ICogAcqFifoEx OpenGigE()
-        {
-            Cameras.Fresh(GigESerial);
-            return factory.CreateCogAcqFifo(new CameraGigEInfo(GigEIp, ""));
-        }
+        ICogAcqFifoEx OpenGigE() => Cameras.Open(factory, GigESerial, new CameraGigEInfo(GigEIp, ""));
 
-        ICogAcqFifoEx OpenUsb()
-        {
-            Cameras.Fresh(UsbSerial);
-            return factory.CreateCogAcqFifo(new CameraUSB3Info(UsbSerial));
-        }
+        ICogAcqFifoEx OpenUsb() => Cameras.Open(factory, UsbSerial, new CameraUSB3Info(UsbSerial));
 
         [Fact]
         public void EnumerateListsTheHikCamerasOfTheRequestedType()
